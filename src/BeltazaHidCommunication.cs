@@ -637,7 +637,8 @@ namespace UC4Tool
 
         void ReadCompleted(IAsyncResult iResult)
         {
-            isReadCompleted = true;
+            // A read that failed or ended (charger unplugged) leaves the last report in inputBuff.
+            try { isReadCompleted = hidDevice.EndRead(iResult) > 0; } catch (Exception) { isReadCompleted = false; }
             if (isReadCompleted && inputBuff[0] == 0x02)
             {
                 isReadCompleted = false;
