@@ -120,12 +120,18 @@ namespace UC4Tool.Tests
             Assert.True(WaitFor(() => hid.connect(), 5000));
             FormUC4Tool form = new FormUC4Tool();
             form.BeltazaHidCommunicationInstance = hid;
+            Run(form);
+            Assert.True(WaitFor(() => form.IsHandleCreated, 5000));
+            return form;
+        }
+
+        /// <summary>Runs the form's message loop on its own STA background thread.</summary>
+        public static void Run(Form form)
+        {
             Thread thread = new Thread(() => Application.Run(form));
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            Assert.True(WaitFor(() => form.IsHandleCreated, 5000));
-            return form;
         }
 
         /// <summary>Waits for a message box with this text and answers it.</summary>

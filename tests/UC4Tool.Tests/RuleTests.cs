@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -96,10 +95,7 @@ namespace UC4Tool.Tests
                 Assert.True(hid.connect());
                 ProgressbarForm progress = new ProgressbarForm("Updating");
                 progress.BeltazaHidCommunicationInstance = hid;
-                Thread thread = new Thread(() => Application.Run(progress));
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
+                Ui.Run(progress);
                 Assert.True(Ui.WaitFor(() => hid.taskState == BeltazaHidCommunication.TaskState.tsStart, 5000));
                 Assert.True(Ui.WaitFor(() => hid.taskState == BeltazaHidCommunication.TaskState.tsStop, 60000));
                 Ui.Close(progress);
