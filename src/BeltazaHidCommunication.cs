@@ -292,7 +292,7 @@ namespace UC4Tool
                             WaiteForDeviceAck(WRITE_TIMEOUT);
                             if (SmLnkPkgMsg)
                             {
-                                cmdList.Clear();
+                                clearCmdList();
                                 if (RxBuffer[1] == 1)
                                 {
                                     isInBoot = false;
@@ -846,7 +846,7 @@ namespace UC4Tool
 
 		private void AppUpdateCmd()
 		{
-            bool update = false;
+            bool update = true;
             bool produceDate = false;
             Console.WriteLine("设备信息查询成功");
 
@@ -892,8 +892,9 @@ namespace UC4Tool
                             if (update) throw new Exception("硬件版本不匹配");
 				         }
 				}
-                if (update && ReadFirmWareInfo(FilesResources.FirmwareATE))
+                if (update)
                 {
+                    if (!ReadFirmWareInfo(FilesResources.FirmwareATE)) throw new Exception("固件校验失败");
                     update = false;
                     if (RxBuffer[1] != AppInfoTable.DeviceID0) update = true;
                     if (RxBuffer[2] != AppInfoTable.DeviceID1) update = true;
@@ -922,8 +923,8 @@ namespace UC4Tool
                 	}
                 }
 
-                if (this.updateStyle == UpdateStyle.forceUpdate || (this.updateStyle == UpdateStyle.checkNewVersion && ((isInBoot || (RxBuffer[17] < AppInfoTable.SwMajorVersion || RxBuffer[18] < AppInfoTable.SwMinorVersion ||
-                 RxBuffer[19] < AppInfoTable.SwRevisionVersion || RxBuffer[20] < AppInfoTable.SwBuildNumber)))))
+                if (this.updateStyle == UpdateStyle.forceUpdate || (this.updateStyle == UpdateStyle.checkNewVersion && ((isInBoot || (new Version(RxBuffer[17], RxBuffer[18], RxBuffer[19], RxBuffer[20]) <
+                 new Version(AppInfoTable.SwMajorVersion, AppInfoTable.SwMinorVersion, AppInfoTable.SwRevisionVersion, AppInfoTable.SwBuildNumber))))))
                 {
                     Thread.Sleep(1000);
                     if (this.updateStyle == UpdateStyle.forceUpdate)
@@ -1087,7 +1088,8 @@ namespace UC4Tool
 
 		private void Completed(IAsyncResult result)
 		{
-            taskState = TaskState.tsStop;
+            if (taskState != TaskState.tsErr)
+                taskState = TaskState.tsStop;
 		}
         #endregion
     #region 固件整理处理

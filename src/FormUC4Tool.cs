@@ -29,6 +29,7 @@ namespace UC4Tool
         public const int WORKING_PARA_COMMAND_TYPE_SET = 1;
         BeltazaHidCommunication beltazaHidCommunicationInstance;
         ProgressbarForm progressbarForm;
+        bool updateOffered;
         public BeltazaHidCommunication BeltazaHidCommunicationInstance
         {
             get { return beltazaHidCommunicationInstance; }
@@ -187,8 +188,9 @@ namespace UC4Tool
                             string os = "OS:" + rxBuffer[17] + "." + rxBuffer[18] + "." + rxBuffer[19] + "." + rxBuffer[20];
 
                             labelDeviceInfo.Text = pn + "," + hw + "," + bl + "," + os;
-                            if (checkUpdate())
+                            if (!updateOffered && checkUpdate())
                             {
+                               updateOffered = true;
                                buttonUpgrade.PerformClick();
                             }
                             break;
@@ -347,10 +349,12 @@ namespace UC4Tool
 
         private void timerUpdateCheck_Tick(object sender, EventArgs e)
         {
-            if (beltazaHidCommunicationInstance.taskState == BeltazaHidCommunication.TaskState.tsStop)
+            if (beltazaHidCommunicationInstance.taskState != BeltazaHidCommunication.TaskState.tsStart)
             {
                 timerUpdateCheck.Stop();
                 progressbarForm.Close();
+                if (beltazaHidCommunicationInstance.taskState == BeltazaHidCommunication.TaskState.tsErr)
+                    MessageBox.Show(LanguageResourceMng.getInstance().getString("communicationFailed"));
 
                 Thread thread = new Thread(new ThreadStart(ThreadProc));
                 thread.ApartmentState = ApartmentState.STA;
@@ -372,7 +376,7 @@ namespace UC4Tool
 
 
             byte[] rxBuffer = beltazaHidCommunicationInstance.RxBuffer;
-            bool mismatch = false;
+            bool mismatch = true;
             if (beltazaHidCommunicationInstance.ReadFirmWareInfo(FilesResources.Firmware))
             {
                 mismatch = false;
@@ -392,18 +396,34 @@ namespace UC4Tool
                         throw new Exception("硬件版本不匹配");
                 }
             }
+            if (mismatch && beltazaHidCommunicationInstance.ReadFirmWareInfo(FilesResources.FirmwareATE))
+            {
+                mismatch = false;
+                if (rxBuffer[1] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID0) mismatch = true;
+                if (rxBuffer[2] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID1) mismatch = true;
+                if (rxBuffer[3] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID2) mismatch = true;
+                if (rxBuffer[4] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID3) mismatch = true;
+                if (rxBuffer[5] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID4) mismatch = true;
+                if (rxBuffer[6] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID5) mismatch = true;
+                if (rxBuffer[7] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID6) mismatch = true;
+                if (rxBuffer[8] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID7) mismatch = true;
+                if (rxBuffer[9] != beltazaHidCommunicationInstance.AppInfoTable.HwMajorVersion) mismatch = true;
+                if (rxBuffer[10] != beltazaHidCommunicationInstance.AppInfoTable.HwMinorVersion) mismatch = true;
+            }
+            if (mismatch)
+                return false;
 
-            if (rxBuffer[17] < beltazaHidCommunicationInstance.AppInfoTable.SwMajorVersion)
+            if (rxBuffer[17] != beltazaHidCommunicationInstance.AppInfoTable.SwMajorVersion)
             {
-                result = true;
+                result = rxBuffer[17] < beltazaHidCommunicationInstance.AppInfoTable.SwMajorVersion;
             }
-            else if (rxBuffer[18] < beltazaHidCommunicationInstance.AppInfoTable.SwMinorVersion)
+            else if (rxBuffer[18] != beltazaHidCommunicationInstance.AppInfoTable.SwMinorVersion)
             {
-                result = true;
+                result = rxBuffer[18] < beltazaHidCommunicationInstance.AppInfoTable.SwMinorVersion;
             }
-            else if (rxBuffer[19] < beltazaHidCommunicationInstance.AppInfoTable.SwRevisionVersion)
+            else if (rxBuffer[19] != beltazaHidCommunicationInstance.AppInfoTable.SwRevisionVersion)
             {
-                result = true;
+                result = rxBuffer[19] < beltazaHidCommunicationInstance.AppInfoTable.SwRevisionVersion;
             }
             else if (rxBuffer[20] < beltazaHidCommunicationInstance.AppInfoTable.SwBuildNumber)
             {

@@ -48,8 +48,10 @@ namespace UC4Tool
             languageResourceMng.CurrentLanguage = comboBoxLanguageSelect.SelectedIndex;
             string itemName = Application.ExecutablePath;
             Configuration config = ConfigurationManager.OpenExeConfiguration(itemName);
-            // Needs a "language" key already present in the executable's appSettings; the id is
-            // stored as text, such as "1".
+            // Adds the "language" key when the executable's appSettings lack it; the id is stored as
+            // text, such as "1".
+            if (config.AppSettings.Settings["language"] == null)
+                config.AppSettings.Settings.Add("language", "");
             config.AppSettings.Settings["language"].Value = @"" + languageResourceMng.CurrentLanguage;
             config.Save(ConfigurationSaveMode.Modified);
             // Refreshing makes later ConfigurationManager.AppSettings reads see the saved value
@@ -72,11 +74,14 @@ namespace UC4Tool
                 e.Graphics.FillRectangle(linearGradientBrush, rect);
                 Pen pen = new Pen(Color.FromArgb(229, 195, 101));
                 e.Graphics.DrawRectangle(pen, rect);
+                linearGradientBrush.Dispose();
+                pen.Dispose();
             }
             else
             {
                 SolidBrush sb = new SolidBrush(Color.FromArgb(255,255,255));//整个下拉列表的背景色
                 e.Graphics.FillRectangle(sb, e.Bounds);
+                sb.Dispose();
             }
             
 
@@ -90,7 +95,10 @@ namespace UC4Tool
             string txt = comboBoxLanguageSelect.Items[e.Index].ToString();
             StringFormat strFormat = new StringFormat();
             strFormat.LineAlignment = StringAlignment.Center;
-            e.Graphics.DrawString(txt, new Font("微软雅黑", 12), Brushes.Black, stringRect, strFormat);
+            Font font = new Font("微软雅黑", 12);
+            e.Graphics.DrawString(txt, font, Brushes.Black, stringRect, strFormat);
+            font.Dispose();
+            strFormat.Dispose();
         }
         public static void ThreadProc()
         {

@@ -22,7 +22,7 @@ namespace UC4Tool
         {
             InitializeComponent();
             Title = titleTmp;
-            // Only this constructor creates the delegate that invokeProgress passes to Invoke.
+            // Both constructors create the delegate that invokeProgress passes to Invoke.
             progressDelegate = new ProgressDelegate(SetProgress);
         }
 
@@ -30,6 +30,7 @@ namespace UC4Tool
         {
             InitializeComponent();
             Title = "";
+            progressDelegate = new ProgressDelegate(SetProgress);
         }
 
         public String Title

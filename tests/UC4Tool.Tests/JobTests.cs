@@ -21,9 +21,17 @@ namespace UC4Tool.Tests
             {
                 Assert.False(tool.WaitForWindow("Connect device", 4000));
             }
+            string config;
             using (Tool tool = new Tool("x"))
             {
                 Assert.True(tool.WaitForWindow("Connect device"));
+                config = tool.Config;
+            }
+            File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), "<add key=\"language\"[^>]*>", ""));
+            using (Tool tool = new Tool())
+            {
+                Assert.True(tool.WaitForWindow("Connect device"));
+                Assert.Contains("key=\"language\" value=\"0\"", File.ReadAllText(config));
             }
         }
 
@@ -55,6 +63,21 @@ namespace UC4Tool.Tests
                 Assert.Equal("UC4,HW:1.0.0.0,BL:1.0.0.0,OS:1.2.0.0", Ui.OnUi(form, () => info.Text));
                 Assert.Equal("LiHv", Ui.OnUi(form, () => Ui.Field<ComboBox>(form, "comboBoxBatteryType").Text));
                 Assert.Equal("1.0A", Ui.OnUi(form, () => Ui.Field<ComboBox>(form, "comboBoxCurrent").Text));
+                Ui.Close(form);
+            }
+        }
+
+        [Theory]
+        [InlineData("--app-version 2.0.0.0", false)]
+        [InlineData("--pn XYZ --app-version 1.0.0.0", false)]
+        [InlineData("--pn ATEUC4 --app-version 1.2.0.0", true)]
+        public void MainWindowOffersTheUpdateOnceForAnOlderVersionOfTheChargersOwnImage(string args, bool offered)
+        {
+            using (new Charger(args))
+            {
+                FormUC4Tool form = Ui.OpenMainWindow();
+                Assert.Equal(offered, Ui.Answer("Continue to update?", DialogResult.No, 5000));
+                Assert.False(Ui.Answer("Continue to update?", DialogResult.No, 3000));
                 Ui.Close(form);
             }
         }

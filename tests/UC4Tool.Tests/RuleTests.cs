@@ -71,14 +71,14 @@ namespace UC4Tool.Tests
         [InlineData("--hw-version 2.0.0.0")]
         [InlineData("--pn XYZ")]
         [InlineData("--pn ATEUC4 --hw-version 2.0.0.0")]
-        public void UpdateTaskEndsWithoutTouchingAChargerItMustNotUpdate(string args)
+        public void UpdateTaskFailsWithoutTouchingAChargerItMustNotUpdate(string args)
         {
             using (new Charger(args))
             {
                 BeltazaHidCommunication hid = new BeltazaHidCommunication();
                 Assert.True(hid.connect());
                 hid.StartUpdateTask();
-                Assert.True(Ui.WaitFor(() => hid.taskState == BeltazaHidCommunication.TaskState.tsStop, 10000));
+                Assert.True(Ui.WaitFor(() => hid.taskState == BeltazaHidCommunication.TaskState.tsErr, 10000));
                 hid = new BeltazaHidCommunication();
                 Assert.True(Ui.WaitFor(() => hid.connect(), 5000));
                 Assert.False(Ui.Field<bool>(hid, "isInBoot"));
@@ -93,7 +93,8 @@ namespace UC4Tool.Tests
             {
                 BeltazaHidCommunication hid = new BeltazaHidCommunication();
                 Assert.True(hid.connect());
-                ProgressbarForm progress = new ProgressbarForm("Updating");
+                // The constructor without a title; the task fills its bar from the worker thread.
+                ProgressbarForm progress = new ProgressbarForm();
                 progress.BeltazaHidCommunicationInstance = hid;
                 Ui.Run(progress);
                 Assert.True(Ui.WaitFor(() => hid.taskState == BeltazaHidCommunication.TaskState.tsStart, 5000));
