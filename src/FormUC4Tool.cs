@@ -377,38 +377,28 @@ namespace UC4Tool
 
             byte[] rxBuffer = beltazaHidCommunicationInstance.RxBuffer;
             bool mismatch = true;
-            if (beltazaHidCommunicationInstance.ReadFirmWareInfo(FilesResources.Firmware))
+            // The device is checked against Firmware, then, if its ID differs, against FirmwareATE.
+            foreach (byte[] image in new byte[][] { FilesResources.Firmware, FilesResources.FirmwareATE })
             {
-                mismatch = false;
-                if (rxBuffer[1] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID0) mismatch = true;
-                if (rxBuffer[2] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID1) mismatch = true;
-                if (rxBuffer[3] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID2) mismatch = true;
-                if (rxBuffer[4] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID3) mismatch = true;
-                if (rxBuffer[5] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID4) mismatch = true;
-                if (rxBuffer[6] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID5) mismatch = true;
-                if (rxBuffer[7] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID6) mismatch = true;
-                if (rxBuffer[8] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID7) mismatch = true;
-                if (!mismatch)
+                if (mismatch && beltazaHidCommunicationInstance.ReadFirmWareInfo(image))
                 {
-                    if (rxBuffer[9] != beltazaHidCommunicationInstance.AppInfoTable.HwMajorVersion) mismatch = true;
-                    if (rxBuffer[10] != beltazaHidCommunicationInstance.AppInfoTable.HwMinorVersion) mismatch = true;
-                    if (mismatch)
-                        throw new Exception("硬件版本不匹配");
+                    mismatch = false;
+                    if (rxBuffer[1] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID0) mismatch = true;
+                    if (rxBuffer[2] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID1) mismatch = true;
+                    if (rxBuffer[3] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID2) mismatch = true;
+                    if (rxBuffer[4] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID3) mismatch = true;
+                    if (rxBuffer[5] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID4) mismatch = true;
+                    if (rxBuffer[6] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID5) mismatch = true;
+                    if (rxBuffer[7] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID6) mismatch = true;
+                    if (rxBuffer[8] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID7) mismatch = true;
+                    if (!mismatch)
+                    {
+                        if (rxBuffer[9] != beltazaHidCommunicationInstance.AppInfoTable.HwMajorVersion) mismatch = true;
+                        if (rxBuffer[10] != beltazaHidCommunicationInstance.AppInfoTable.HwMinorVersion) mismatch = true;
+                        if (mismatch)
+                            throw new Exception("硬件版本不匹配");
+                    }
                 }
-            }
-            if (mismatch && beltazaHidCommunicationInstance.ReadFirmWareInfo(FilesResources.FirmwareATE))
-            {
-                mismatch = false;
-                if (rxBuffer[1] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID0) mismatch = true;
-                if (rxBuffer[2] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID1) mismatch = true;
-                if (rxBuffer[3] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID2) mismatch = true;
-                if (rxBuffer[4] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID3) mismatch = true;
-                if (rxBuffer[5] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID4) mismatch = true;
-                if (rxBuffer[6] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID5) mismatch = true;
-                if (rxBuffer[7] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID6) mismatch = true;
-                if (rxBuffer[8] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID7) mismatch = true;
-                if (rxBuffer[9] != beltazaHidCommunicationInstance.AppInfoTable.HwMajorVersion) mismatch = true;
-                if (rxBuffer[10] != beltazaHidCommunicationInstance.AppInfoTable.HwMinorVersion) mismatch = true;
             }
             if (mismatch)
                 return false;
