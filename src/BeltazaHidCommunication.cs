@@ -220,7 +220,7 @@ namespace UC4Tool
                                           "通道2电流打开异常", "通道3电流打开异常", "通道4电流打开异常", "通道1电流关闭异常", "通道2电流关闭异常", "通道3电流关闭异常", "通道4电流关闭异常", "通道1电压校准异常", "通道2电压校准异常",
                                           "通道3电压校准异常", "通道4电压校准异常", "保存校准数据异常" };
 
-        private enum TRxBytePrsSta { rbpsWaitSync = 0, rbpsWaitAddres, rbpsWaitLength, rbpsWaitData, rbpsWaitChkSum };
+        private enum TRxBytePrsSta { rbpsWaitSync = 0, rbpsWaitAddress, rbpsWaitLength, rbpsWaitData, rbpsWaitChkSum };
         private TRxBytePrsSta RxFrameStatus = TRxBytePrsSta.rbpsWaitSync;
 
         public enum TaskState { tsStop, tsStart, tsErr, tsComplete };
@@ -228,7 +228,7 @@ namespace UC4Tool
 
         private enum TTestModeState { tmsIdle = 0x00, tmsSelfTestOk = 0x01, tmsCurrentOk = 0x02, tmsVoltageOk = 0x03, tmsWait = 0x04, tmsInit = 0x05, tmsPowerOnCheck = 0x06, tmsNormal = 0x07, tmsHardErr = 0x08, tmsInputErr = 0x09,
             tmsSelfTestInit = 0x0A, tmsSelfTestZero13 =0x0B, tmsSelfTestZero24 = 0x0C, tmsSelfTestProtect = 0x0D, tmsSelfTestErr = 0x0E,
-            tmsCurrentInit = 0x0F, tmsCurrentOn = 0x10, tmsCurrent0ff = 0x11, tmsCurrentErr = 0x12, 
+            tmsCurrentInit = 0x0F, tmsCurrentOn = 0x10, tmsCurrentOff = 0x11, tmsCurrentErr = 0x12, 
             tmsVoltageCalc = 0x13, tmsVoltageCheck = 0x14, tmsVoltageErr = 0x15};
 
         private enum UpdateStyle
@@ -289,7 +289,7 @@ namespace UC4Tool
                             outputBuff = new byte[hid.getOutputReportLength()];
 
                             WriteTxFrame(BgCMD.TestLinker);
-                            WaiteForDeviceAck(WRITE_TIMEOUT);
+                            WaitForDeviceAck(WRITE_TIMEOUT);
                             if (SmLnkPkgMsg)
                             {
                                 clearCmdList();
@@ -509,7 +509,7 @@ namespace UC4Tool
 /// 等待指令处理返回
 /// </summary>
 /// <returns></returns>
-		private bool WaiteForDeviceAck(int timeout)
+		private bool WaitForDeviceAck(int timeout)
 {
             byte cnt = 0;
 
@@ -594,13 +594,13 @@ namespace UC4Tool
 			{
                 if ((SyncByteCount & 1) == 1)
                 {
-                    RxFrameStatus = TRxBytePrsSta.rbpsWaitAddres;
+                    RxFrameStatus = TRxBytePrsSta.rbpsWaitAddress;
                 }
                 SyncByteCount = 0;
 			}
 			switch (RxFrameStatus)
 			{
-				case TRxBytePrsSta.rbpsWaitAddres:
+				case TRxBytePrsSta.rbpsWaitAddress:
 					FrameAddress = RxByte;
 					if ((0x21) == FrameAddress)
 					{
@@ -657,7 +657,7 @@ namespace UC4Tool
                 if (tCmdPacket != null)
                 {
                     WriteTxFrame(tCmdPacket.bgCMD, tCmdPacket.para);
-                    rtn = WaiteForDeviceAck(WRITE_TIMEOUT);
+                    rtn = WaitForDeviceAck(WRITE_TIMEOUT);
                 }
             }
             catch (Exception e)
@@ -798,7 +798,7 @@ namespace UC4Tool
             do
             {
                 WriteTxFrame(BgCMD.CheckDeviceState);
-                WaiteForDeviceAck(2000);
+                WaitForDeviceAck(2000);
                 String showString = "输入电压:"+(((RxBuffer[6] << 8) + RxBuffer[5]))+ "\n状态:" + RxBuffer[1] + "   错误代码:" + RxBuffer[2] + "\n温度1:" + RxBuffer[3] + "   温度2:" + RxBuffer[4]
                     + "\n通道1电压:" + (((RxBuffer[8] << 8) + RxBuffer[7]))+ "   通道1电流:" + (((RxBuffer[16] << 8) + RxBuffer[15])) + "\n通道2电压:" + (((RxBuffer[10] << 8) + RxBuffer[9]))+ "   通道2电流:" + (((RxBuffer[18] << 8) + RxBuffer[17]))
                     + "\n通道3电压:" + (((RxBuffer[12] << 8) + RxBuffer[11]))+ "   通道2电流:" + (((RxBuffer[20] << 8) + RxBuffer[19])) + "\n通道4电压:" + (((RxBuffer[14] << 8) + RxBuffer[13])) + "   通道2电流:" + (((RxBuffer[22] << 8) + RxBuffer[21])) + "\n";
@@ -814,7 +814,7 @@ namespace UC4Tool
         {
             checkContext = CheckContext.SelfTest;
             WriteTxFrame(BgCMD.CheckDeviceState);
-            WaiteForDeviceAck(500);
+            WaitForDeviceAck(500);
             while (SmLnkPkgMsg && (RxBuffer[0] == 0xFF))
             {
                 SmLnkPkgMsg = false;
@@ -824,7 +824,7 @@ namespace UC4Tool
                 
                     checkContext = CheckContext.CheckState;
                     WriteTxFrame(BgCMD.CheckDeviceState);
-                    WaiteForDeviceAck(2000);
+                    WaitForDeviceAck(2000);
             }
             Console.WriteLine("DeviceTestCmd ok");
         }
@@ -835,13 +835,13 @@ namespace UC4Tool
         private void WriteProduceDate()
         {
             WriteTxFrame(BgCMD.WriteProduceData);
-            WaiteForDeviceAck(2000);
+            WaitForDeviceAck(2000);
         }
 
         private void QueryDeviceInfo()
 		{
 			WriteTxFrame(BgCMD.QueryDevice);
-			WaiteForDeviceAck(2000);
+			WaitForDeviceAck(2000);
 		}
 
 		private void AppUpdateCmd()
@@ -874,7 +874,7 @@ namespace UC4Tool
             Console.WriteLine((DeviceName) + "  " + ProduceDate + "  " + HWVersion + "  " + BootVersion + "  " + AppVersion);
 
              // 判断设备类型
-            	if (ReadFirmWareInfo(FilesResources.Firmware)) {
+            	if (ReadFirmwareInfo(FilesResources.Firmware)) {
 				update=false;
 				         if (RxBuffer[1] != AppInfoTable.DeviceID0) update=true;
 				         if (RxBuffer[2] != AppInfoTable.DeviceID1) update=true;
@@ -894,7 +894,7 @@ namespace UC4Tool
 				}
                 if (update)
                 {
-                    if (!ReadFirmWareInfo(FilesResources.FirmwareATE)) throw new Exception("固件校验失败");
+                    if (!ReadFirmwareInfo(FilesResources.FirmwareATE)) throw new Exception("固件校验失败");
                     update = false;
                     if (RxBuffer[1] != AppInfoTable.DeviceID0) update = true;
                     if (RxBuffer[2] != AppInfoTable.DeviceID1) update = true;
@@ -931,7 +931,7 @@ namespace UC4Tool
                         this.updateStyle = UpdateStyle.checkNewVersion;
                     Console.WriteLine("重启进入BOOT区");
                     WriteTxFrame(BgCMD.AppUpdate);
-                    WaiteForDeviceAck(2000);
+                    WaitForDeviceAck(2000);
                 } 
                 else if (this.updateStyle == UpdateStyle.testMode)
                     DeviceTestModeCmd();    //设备自检
@@ -959,7 +959,7 @@ namespace UC4Tool
             }
             Console.WriteLine("擦除固件数据");
             WriteTxFrame(BgCMD.EraseApp);
-            WaiteForDeviceAck(5000);
+            WaitForDeviceAck(5000);
 		}
 
 		private void WriteAppCmd()
@@ -969,7 +969,7 @@ namespace UC4Tool
 				Console.WriteLine("固件更新中");
 				AppUpdateWriteAddress=FileHeadInfo.AppStorageOffset;
 				WriteTxFrame(BgCMD.WriteApp);
-				WaiteForDeviceAck(4000);
+				WaitForDeviceAck(4000);
                 while ((!isFormClosed) && SmLnkPkgMsg && (taskState == TaskState.tsStart))
 				{
 					if (RxBuffer[0] == 0xF5)
@@ -986,14 +986,14 @@ namespace UC4Tool
 									return;
 								}
 								WriteTxFrame(BgCMD.WriteApp);
-								WaiteForDeviceAck(2000);
+								WaitForDeviceAck(2000);
                             break;
 							case 0x01:
                                 if ( TxPos < TxLen )
                                     writeMsg();
                                 else
                                     WriteTxFrame(BgCMD.WriteApp);
-                                WaiteForDeviceAck(2000);
+                                WaitForDeviceAck(2000);
                             break;
 							default:
 								throw new Exception("Write the application failed.");
@@ -1011,7 +1011,7 @@ namespace UC4Tool
 		{
 			Console.WriteLine("检查校验值是否正确");
 			WriteTxFrame(BgCMD.AppCheckSum);
-			WaiteForDeviceAck(2000);
+			WaitForDeviceAck(2000);
 		}
 
 		private void WriteAppDataCmd()
@@ -1022,14 +1022,14 @@ namespace UC4Tool
                 {
 					Console.WriteLine("Reboot and run the new application.");
 					WriteTxFrame(BgCMD.RebootToApp);	
-					WaiteForDeviceAck(2000);
+					WaitForDeviceAck(2000);
 				}
 				else
                 {
 					Console.WriteLine("Updating the application data...");
 					ExFlashUpdateWriteAddress=FileHeadInfo.DataStorageOffset;
 					WriteTxFrame(BgCMD.WriteAppData);
-					WaiteForDeviceAck(2000);
+					WaitForDeviceAck(2000);
                     while ((!isFormClosed) && SmLnkPkgMsg && (taskState == TaskState.tsStart))
                     {
 						if (RxBuffer[0] == 0x20)
@@ -1045,14 +1045,14 @@ namespace UC4Tool
 										return;
 									}
 									WriteTxFrame(BgCMD.WriteAppData);
-                                    WaiteForDeviceAck(2000);
+                                    WaitForDeviceAck(2000);
 									break;
 								case 0x04:
                                     if (TxPos < TxLen)
                                         writeMsg();
                                     else
                                         WriteTxFrame(BgCMD.WriteAppData);
-                                    WaiteForDeviceAck(2000);
+                                    WaitForDeviceAck(2000);
                                     break;
 								default:
 										throw new Exception("Write the data failed.");
@@ -1071,7 +1071,7 @@ namespace UC4Tool
 		{
 			Console.WriteLine("Start checking the application data ...");
 			WriteTxFrame(BgCMD.AppDataCheckSum);
-			WaiteForDeviceAck(2000);
+			WaitForDeviceAck(2000);
 		}
 
 		private void RebootToAppCmd()
@@ -1080,7 +1080,7 @@ namespace UC4Tool
             {
 				Console.WriteLine("Reboot and run the new application.");
 				WriteTxFrame(BgCMD.RebootToApp);		
-				WaiteForDeviceAck(2000);
+				WaitForDeviceAck(2000);
 			}
 			else
 				throw new Exception("Application data verification is failed, update terminated!");
@@ -1094,12 +1094,12 @@ namespace UC4Tool
         #endregion
     #region 固件整理处理
 
-        public bool ReadFirmWareInfo(byte[] Buf)
+        public bool ReadFirmwareInfo(byte[] Buf)
         {
             UpdateFileBuf = Buf;
             FileHeadInfo = (TFileHeadInfo)ByteToStruct(UpdateFileBuf, 0, typeof(TFileHeadInfo));
-            DecryptedFile(UpdateFileBuf, FileHeadInfo.AppSize + FileHeadInfo.DataSize + (UInt32)Marshal.SizeOf(typeof(TFileHeadInfo)), FileHeadInfo.EncryptionKey, FileHeadInfo.FileCheckSum);
-            if (!FimwareFileCheck(UpdateFileBuf, FileHeadInfo.AppSize + FileHeadInfo.DataSize + (UInt32)Marshal.SizeOf(typeof(TFileHeadInfo))))
+            DecryptFile(UpdateFileBuf, FileHeadInfo.AppSize + FileHeadInfo.DataSize + (UInt32)Marshal.SizeOf(typeof(TFileHeadInfo)), FileHeadInfo.EncryptionKey, FileHeadInfo.FileCheckSum);
+            if (!FirmwareFileCheck(UpdateFileBuf, FileHeadInfo.AppSize + FileHeadInfo.DataSize + (UInt32)Marshal.SizeOf(typeof(TFileHeadInfo))))
                 return false;
             else if (!GetFlashHdInfoTab())
             {
@@ -1153,7 +1153,7 @@ namespace UC4Tool
             return obj;
         }
 
-        private void DecryptedFile(Byte[] FileBuf, UInt32 Size, UInt32 Key1, UInt32 Key2)
+        private void DecryptFile(Byte[] FileBuf, UInt32 Size, UInt32 Key1, UInt32 Key2)
         {
             UInt32 p;
             Byte[] Buf;
@@ -1168,7 +1168,7 @@ namespace UC4Tool
             }
         }
 
-        private bool FimwareFileCheck(Byte[] FileBuf, UInt32 Size)
+        private bool FirmwareFileCheck(Byte[] FileBuf, UInt32 Size)
         {
             UInt32 CheckSum = 0;
             for (int i = Marshal.SizeOf(typeof(TFileHeadInfo)); i < Size; i += 4)

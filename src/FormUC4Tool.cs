@@ -380,7 +380,7 @@ namespace UC4Tool
             // The device is checked against Firmware, then, if its ID differs, against FirmwareATE.
             foreach (byte[] image in new byte[][] { FilesResources.Firmware, FilesResources.FirmwareATE })
             {
-                if (mismatch && beltazaHidCommunicationInstance.ReadFirmWareInfo(image))
+                if (mismatch && beltazaHidCommunicationInstance.ReadFirmwareInfo(image))
                 {
                     mismatch = false;
                     if (rxBuffer[1] != beltazaHidCommunicationInstance.AppInfoTable.DeviceID0) mismatch = true;

@@ -57,13 +57,13 @@ namespace UC4Tool.Tests
         public void ShippedFirmwareImagesAreReadAndACorruptedOneRefused()
         {
             BeltazaHidCommunication hid = new BeltazaHidCommunication();
-            Assert.True(hid.ReadFirmWareInfo(FilesResources.Firmware));
+            Assert.True(hid.ReadFirmwareInfo(FilesResources.Firmware));
             Assert.Equal(new byte[] { (byte)'U', (byte)'C', (byte)'4', 0, 1, 2 }, new[] { hid.AppInfoTable.DeviceID0, hid.AppInfoTable.DeviceID1, hid.AppInfoTable.DeviceID2, hid.AppInfoTable.DeviceID3, hid.AppInfoTable.HwMajorVersion, hid.AppInfoTable.SwMinorVersion });
-            Assert.True(hid.ReadFirmWareInfo(FilesResources.FirmwareATE));
+            Assert.True(hid.ReadFirmwareInfo(FilesResources.FirmwareATE));
             Assert.Equal(new byte[] { (byte)'A', (byte)'T', (byte)'E', 1 }, new[] { hid.AppInfoTable.DeviceID0, hid.AppInfoTable.DeviceID1, hid.AppInfoTable.DeviceID2, hid.AppInfoTable.SwBuildNumber });
             byte[] corrupted = FilesResources.Firmware;
             corrupted[corrupted.Length / 2] ^= 0x01;
-            Assert.False(hid.ReadFirmWareInfo(corrupted));
+            Assert.False(hid.ReadFirmwareInfo(corrupted));
         }
 
         [Theory]
