@@ -215,7 +215,7 @@ namespace UC4Tool
             public int current;
         }
         enum CheckContext { CheckState=0, SelfTest=1, VolCal=0x10, Ch1CurCal = 0x20, Ch2CurCal = 0x21, TestMode1 = 0x40, TestMode2 = 0x41, TestMode3 = 0x42, TestMode4 = 0x43};
-        private String[] TErrorCode_t = { "设备正常", "晶振异常", "输入电压超出范围", "通道1温度测量异常", "通道2温度测量异常", "通道1电流零点电压异常", "通道2电流零点电压异常", "通道3电流零点电压异常", "通道4电流零点电压异常",
+        private String[] errorCodeMessages = { "设备正常", "晶振异常", "输入电压超出范围", "通道1温度测量异常", "通道2温度测量异常", "通道1电流零点电压异常", "通道2电流零点电压异常", "通道3电流零点电压异常", "通道4电流零点电压异常",
                                           "通道1零电压异常", "通道2零电压异常", "通道3零电压异常", "通道4零电压异常", "通道1保护电压异常", "通道2保护电压异常", "通道3保护电压异常", "通道4保护电压异常", "通道1电流打开异常",
                                           "通道2电流打开异常", "通道3电流打开异常", "通道4电流打开异常", "通道1电流关闭异常", "通道2电流关闭异常", "通道3电流关闭异常", "通道4电流关闭异常", "通道1电压校准异常", "通道2电压校准异常",
                                           "通道3电压校准异常", "通道4电压校准异常", "保存校准数据异常" };
@@ -259,15 +259,15 @@ namespace UC4Tool
                     if (hid.CT_CreateFile(strPath))
                     {
                         HidType.HIDD_ATTRIBUTES attr;
-                        IntPtr ptrWriteBuffer = Marshal.AllocHGlobal(UART_BUFFER_SIZE);
+                        IntPtr serialNumberBuffer = Marshal.AllocHGlobal(UART_BUFFER_SIZE);
 
                         // retrieves attributes of a specified device
                         Boolean res = HidType.HidD_GetAttributes(hid.HidHandle, out attr);
                         // get hid sn
-                        HidType.HidD_GetSerialNumberString(hid.HidHandle, ptrWriteBuffer, UART_BUFFER_SIZE);
+                        HidType.HidD_GetSerialNumberString(hid.HidHandle, serialNumberBuffer, UART_BUFFER_SIZE);
 
-                        String SerialNumber = Marshal.PtrToStringAuto(ptrWriteBuffer);
-                        Marshal.FreeHGlobal(ptrWriteBuffer);
+                        String SerialNumber = Marshal.PtrToStringAuto(serialNumberBuffer);
+                        Marshal.FreeHGlobal(serialNumberBuffer);
 
                         // save hid info
                         hid.setHidAttr(attr);
@@ -731,17 +731,17 @@ namespace UC4Tool
             LnkFailTimes = 0;
             SmLnkPkgMsg = true;
             taskState = TaskState.tsStart;
-            myDelegate = new MyDelegate(AsyncThread);
-            asyncResult = myDelegate.BeginInvoke(Completed, null);
+            updateTaskDelegate = new UpdateTaskDelegate(RunUpdateTask);
+            asyncResult = updateTaskDelegate.BeginInvoke(Completed, null);
         }
 
 
-        public delegate void MyDelegate();
-        private MyDelegate myDelegate;
+        public delegate void UpdateTaskDelegate();
+        private UpdateTaskDelegate updateTaskDelegate;
         private IAsyncResult asyncResult;
         CheckContext checkContext;
 
-        private void AsyncThread()
+        private void RunUpdateTask()
         	{
             try
             {
@@ -820,7 +820,7 @@ namespace UC4Tool
                 SmLnkPkgMsg = false;
                 if (RxBuffer[1] == 0x01)
                         break;
-                if (RxBuffer[2] != (byte)0x00) throw new Exception(TErrorCode_t[RxBuffer[2]]);
+                if (RxBuffer[2] != (byte)0x00) throw new Exception(errorCodeMessages[RxBuffer[2]]);
                 
                     checkContext = CheckContext.CheckState;
                     WriteTxFrame(BgCMD.CheckDeviceState);

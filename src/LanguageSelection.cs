@@ -27,11 +27,11 @@ namespace UC4Tool
         {
             // The HID object is created before the controls, so it exists before any event wired
             // by the designer can fire.
-            myInit();
+            initHidCommunication();
             InitializeComponent();
         }
 
-        void myInit()
+        void initHidCommunication()
         {
             beltazaHidCommunication = new BeltazaHidCommunication();
         }
