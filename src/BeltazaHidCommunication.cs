@@ -262,7 +262,7 @@ namespace UC4Tool
                         IntPtr serialNumberBuffer = Marshal.AllocHGlobal(UART_BUFFER_SIZE);
 
                         // retrieves attributes of a specified device
-                        Boolean res = HidType.HidD_GetAttributes(hid.HidHandle, out attr);
+                        HidType.HidD_GetAttributes(hid.HidHandle, out attr);
                         // get hid sn
                         HidType.HidD_GetSerialNumberString(hid.HidHandle, serialNumberBuffer, UART_BUFFER_SIZE);
 
@@ -319,9 +319,9 @@ namespace UC4Tool
         {
             try
             {
-                if (((Object)hid) != null)
+                if (hid != null)
                     hid.close();
-                if (((Object)hidDevice) != null)
+                if (hidDevice != null)
                     hidDevice.Close();
             }
             catch (Exception)
@@ -344,7 +344,7 @@ namespace UC4Tool
         private void WriteTxFrame(BgCMD cmd, object para)
         {
             Byte[] Buff = new Byte[UART_BUFFER_SIZE];
-            UInt32 crc, crc1;
+            UInt32 crc;
             DateTime dt;
             int pos;
             TWorkingPara workingPara;
@@ -385,7 +385,7 @@ namespace UC4Tool
                     Buff[4] = (Byte)((AppUpdateWriteAddress >> 16) & 0xFF);
                     Buff[5] = (Byte)((AppUpdateWriteAddress >> 24) & 0xFF);
                     for (int i = 0; i < PAGE_SIZE; i++)
-                        Buff[6 + i] = UpdateFileBuf[(UInt32)(AppUpdateWriteAddress - FileHeadInfo.AppStorageOffset) + Marshal.SizeOf(typeof(TFileHeadInfo)) + i];
+                        Buff[6 + i] = UpdateFileBuf[AppUpdateWriteAddress - FileHeadInfo.AppStorageOffset + Marshal.SizeOf(typeof(TFileHeadInfo)) + i];
                     TxLen = ConstructTxDataFrame(Buff, 0x86);
                     break;
                 case BgCMD.AppCheckSum:
@@ -431,7 +431,7 @@ namespace UC4Tool
                     Buff[6] = (Byte)((ExFlashUpdateWriteAddress >> 8) & 0xFF);
                     Buff[7] = (Byte)((ExFlashUpdateWriteAddress >> 16) & 0xFF);
                     Buff[8] = (Byte)((ExFlashUpdateWriteAddress >> 24) & 0xFF);
-                    Buff[9] = (Byte)128;
+                    Buff[9] = PAGE_SIZE;
                     Buff[10] = 0x00;
                     Buff[11] = 0x00;
                     Buff[12] = 0x00;
@@ -481,7 +481,7 @@ namespace UC4Tool
                 case BgCMD.WriteWorkingPara:
                     pos = 0;
                     workingPara = this.workingPara;
-                    if (((Object)para) != null)
+                    if (para != null)
                     {
                         workingPara = (TWorkingPara)para;
                     }
@@ -519,7 +519,7 @@ namespace UC4Tool
 
          while (true)
             {
-                tickCount=(int) ((DateTime.Now.Ticks-ticks)/10000);
+                tickCount=(int) ((DateTime.Now.Ticks-ticks)/TimeSpan.TicksPerMillisecond);
                 if (timeout<=tickCount)
                 {
                     if (++cnt>1)
@@ -820,7 +820,7 @@ namespace UC4Tool
                 SmLnkPkgMsg = false;
                 if (RxBuffer[1] == 0x01)
                         break;
-                if (RxBuffer[2] != (byte)0x00) throw new Exception(errorCodeMessages[RxBuffer[2]]);
+                if (RxBuffer[2] != 0x00) throw new Exception(errorCodeMessages[RxBuffer[2]]);
                 
                     checkContext = CheckContext.CheckState;
                     WriteTxFrame(BgCMD.CheckDeviceState);

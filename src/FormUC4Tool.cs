@@ -260,7 +260,6 @@ namespace UC4Tool
                                 for(k = 0;k < 3;k++)
                                 {
                                     int currentMa = 500 + k * 500;
-                                    double v = currentMa / 1000.0;
                                     if(currentMa <= current && current < (currentMa + 500))
                                     {
                                         comboBoxCurrentIndex = k;

@@ -55,7 +55,6 @@ namespace UC4Tool
             // falls back to English through the overload above.
             return getString(CurrentLanguage,key);
         }
-        Dictionary<int, Dictionary<String, String>> LanguageResourceMap;
         int currentLanguage;
         public int CurrentLanguage
         {
