@@ -18,10 +18,10 @@ namespace UC4Tool
         BeltazaHidCommunication beltazaHidCommunicationInstance;
         ProgressDelegate progressDelegate;
 
-        public ProgressbarForm(string titleTmp)
+        public ProgressbarForm(string title)
         {
             InitializeComponent();
-            Title = titleTmp;
+            Title = title;
             // Both constructors create the delegate that invokeProgress passes to Invoke.
             progressDelegate = new ProgressDelegate(SetProgress);
         }
